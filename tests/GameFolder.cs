@@ -3,6 +3,7 @@ using System.IO;
 using BadNorth.ModMenu;
 using BepInEx;
 using Mono.Cecil;
+using Mono.Cecil.Cil;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,7 +23,15 @@ public static class GameFolder
         File.Copy(patcher, Path.Combine(Paths.PatcherPluginPath, Path.GetFileName(patcher)));
     }
 
-    /// <summary>Writes plugins/<paramref name="file"/> with one [BepInPlugin(id, id, "1.0")] class per id.</summary>
+    /// <summary>Installs the mod menu plugin beside the patcher and starts the stand-in game.</summary>
+    public static Game Launch()
+    {
+        var plugin = typeof(ModMenuPlugin).Assembly.Location;
+        File.Copy(plugin, Path.Combine(Paths.PluginPath, Path.GetFileName(plugin)));
+        return Game.Launch(Paths.GameRootPath);
+    }
+
+    /// <summary>Writes plugins/<paramref name="file"/> with one empty plugin class [BepInPlugin(id, id, "1.0")] per id.</summary>
     public static string Plugin(string file, params string[] ids)
     {
         var path = Path.Combine(Paths.PluginPath, file);
@@ -34,7 +43,13 @@ public static class GameFolder
             var attribute = module.ImportReference(typeof(BepInPlugin).GetConstructors()[0]);
             foreach (var id in ids)
             {
-                var type = new TypeDefinition("Test", "Plugin" + module.Types.Count, TypeAttributes.Public, module.TypeSystem.Object);
+                var type = new TypeDefinition("Test", "Plugin" + module.Types.Count, TypeAttributes.Public, module.ImportReference(typeof(BaseUnityPlugin)));
+                var constructor = new MethodDefinition(".ctor", MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, module.TypeSystem.Void);
+                var code = constructor.Body.GetILProcessor();
+                code.Emit(OpCodes.Ldarg_0);
+                code.Emit(OpCodes.Call, module.ImportReference(typeof(BaseUnityPlugin).GetConstructors(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)[0]));
+                code.Emit(OpCodes.Ret);
+                type.Methods.Add(constructor);
                 var text = module.TypeSystem.String;
                 type.CustomAttributes.Add(new CustomAttribute(attribute)
                 {
