@@ -30,12 +30,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -88,7 +86,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         internal ConfigEntry(T value) { Value = value; }
-        public T Value { get; set; }
+        public T Value { get; }
     }
 
     public struct KeyboardShortcut
@@ -123,7 +121,6 @@ namespace BepInEx.Bootstrap
     public sealed class PluginInfo
     {
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Chainloader
@@ -155,9 +152,8 @@ namespace BepInEx.Bootstrap
                     var metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null)
                         continue;
-                    var info = new PluginInfo { Location = file };
-                    PluginInfos[metadata.GUID] = info;
-                    info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
+                    PluginInfos[metadata.GUID] = new PluginInfo { Location = file };
+                    ManagerObject.AddComponent(type);
                 }
             }
         }
