@@ -13,7 +13,7 @@ namespace BadNorth.ModMenu {
         private const string SaveCompatibilityId = "local.badnorth.save-compatibility";
         private static ManualLogSource log;
 
-        public static System.Collections.Generic.IEnumerable<LocalMod> Plugins { get; private set; } = new LocalMod[0];
+        public static IEnumerable<LocalMod> Plugins { get; private set; } = new LocalMod[0];
         public static bool CatalogueReady { get; private set; }
 
         /// <summary>

@@ -13,7 +13,7 @@ using BepInEx.Bootstrap;
 
 namespace BadNorth.ModMenu
 {
-    [BepInPlugin("local.badnorth.mod-menu", "Bad North Mod Menu", "1.1.1")]
+    [BepInPlugin(ModMenuBootstrap.MenuId, "Bad North Mod Menu", "1.1.1")]
     public sealed class ModMenuPlugin : BaseUnityPlugin
     {
         private ConfigEntry<KeyboardShortcut> shortcut;
@@ -242,7 +242,7 @@ namespace BadNorth.ModMenu
             });
             // A mod counts as loaded only when a running plugin's file path matches its active
             // path, ignoring case.
-            var running = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Any(plugin =>
+            var running = Chainloader.PluginInfos.Values.Any(plugin =>
                 string.Equals(plugin.Location, mod.ActivePath, StringComparison.OrdinalIgnoreCase));
             // When several states apply, a file conflict is shown first, then a failed change,
             // then the loaded state.
@@ -336,7 +336,7 @@ namespace BadNorth.ModMenu
                 return;
             // The current scroll offset in pixels from the top. A normalized position of 1 means
             // scrolled to the top.
-            var value = (1 - scroll.verticalNormalizedPosition) * overflow;
+            var offset = (1 - scroll.verticalNormalizedPosition) * overflow;
             // The row's top edge, measured in pixels down from the top of the content. It accounts
             // for the row's pivot.
             var top = -row.anchoredPosition.y - row.rect.height * (1 - row.pivot.y);
@@ -345,7 +345,7 @@ namespace BadNorth.ModMenu
             // Worked example: viewport 400, overflow 300, row top 500, row height 80. Then bottom
             // is 500 + 80 - 400 = 180, and a scroll offset of 0 is clamped to 180, so the position
             // becomes 1 - 180/300 = 0.4.
-            scroll.verticalNormalizedPosition = 1 - Mathf.Clamp01(Mathf.Clamp(value, bottom, top) / overflow);
+            scroll.verticalNormalizedPosition = 1 - Mathf.Clamp01(Mathf.Clamp(offset, bottom, top) / overflow);
         }
     }
 }
