@@ -92,24 +92,24 @@ namespace BadNorth.ModMenu {
         private static LocalMod ReadMod(string root, string activePath, string file) {
             try {
                 using (var module = ModuleDefinition.ReadModule(file)) {
-                var plugins = module.Types.SelectMany(type => type.CustomAttributes)
-                    .Where(attribute => attribute.AttributeType.FullName == "BepInEx.BepInPlugin").ToArray();
-                // Assemblies declaring no BepInPlugin are plain libraries and are not listed.
-                if (plugins.Length == 0) return null;
-                // The key comes from the active path, so it stays the same whether the file
-                // currently ends in ".disabled". With prefix "C:\G\plugins\" and
-                // "C:\G\plugins\A\B.dll", the key is "A/B.dll".
-                var relativePath = activePath.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '/');
-                // The BepInPlugin constructor takes the id, the name and the version, in that
-                // order.
-                var ids = plugins.Select(attribute => (string)attribute.ConstructorArguments[0].Value).ToArray();
-                var name = string.Join(" / ", plugins.Select(
-                    attribute => attribute.ConstructorArguments[1].Value + " " + attribute.ConstructorArguments[2].Value).ToArray());
-                return new LocalMod(relativePath, activePath, name,
-                    ids.Contains(MenuId),
-                    ids.Contains(SaveCompatibilityId),
-                    !file.EndsWith(DisabledSuffix, StringComparison.OrdinalIgnoreCase),
-                    File.Exists(activePath) && File.Exists(activePath + DisabledSuffix));
+                    var plugins = module.Types.SelectMany(type => type.CustomAttributes)
+                        .Where(attribute => attribute.AttributeType.FullName == "BepInEx.BepInPlugin").ToArray();
+                    // Assemblies declaring no BepInPlugin are plain libraries and are not listed.
+                    if (plugins.Length == 0) return null;
+                    // The key comes from the active path, so it stays the same whether the file
+                    // currently ends in ".disabled". With prefix "C:\G\plugins\" and
+                    // "C:\G\plugins\A\B.dll", the key is "A/B.dll".
+                    var relativePath = activePath.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '/');
+                    // The BepInPlugin constructor takes the id, the name and the version, in that
+                    // order.
+                    var ids = plugins.Select(attribute => (string)attribute.ConstructorArguments[0].Value).ToArray();
+                    var name = string.Join(" / ", plugins.Select(
+                        attribute => attribute.ConstructorArguments[1].Value + " " + attribute.ConstructorArguments[2].Value).ToArray());
+                    return new LocalMod(relativePath, activePath, name,
+                        ids.Contains(MenuId),
+                        ids.Contains(SaveCompatibilityId),
+                        !file.EndsWith(DisabledSuffix, StringComparison.OrdinalIgnoreCase),
+                        File.Exists(activePath) && File.Exists(activePath + DisabledSuffix));
                 }
             } catch (BadImageFormatException) {
                 return null;
